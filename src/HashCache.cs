@@ -110,6 +110,11 @@ namespace DalneDex
         {
             try
             {
+                // Size and time are read before hashing. A file changed during the hash then no
+                // longer matches the stored pair, and is hashed again on the next lookup.
+                FileInfo fi = new FileInfo(path);
+                long size = fi.Length;
+                long mtimeTicks = fi.LastWriteTimeUtc.Ticks;
                 string md5;
                 using (FileStream fs = File.OpenRead(path))
                 using (MD5 hasher = MD5.Create())
@@ -119,15 +124,12 @@ namespace DalneDex
                         .Replace("-", "")
                         .ToLowerInvariant();
                 }
-                // Size and time are read after hashing. A file changed during the hash may store a
-                // newer pair than the bytes that were hashed.
-                FileInfo fi = new FileInfo(path);
                 lock (_entries)
                 {
                     _entries[path] = new Entry
                     {
-                        Size = fi.Length,
-                        MtimeTicks = fi.LastWriteTimeUtc.Ticks,
+                        Size = size,
+                        MtimeTicks = mtimeTicks,
                         Md5 = md5,
                     };
                     // Set under the same lock as the write, so Save sees every stored entry.
@@ -207,7 +209,9 @@ namespace DalneDex
             }
             catch
             {
-                // disk full / permission; cache write failure is non-fatal.
+                // disk full / permission; cache write failure is non-fatal, and the next Save()
+                // tries again.
+                lock (_entries) _dirty = true;
             }
         }
 

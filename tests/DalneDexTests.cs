@@ -138,6 +138,16 @@ namespace DalneDex
             HashCache reloaded = new HashCache();
             Assert.Equal(2, reloaded.Count);
             Assert.True(reloaded.HasFresh(path));
+
+            // A failed write (a folder in the file's place) leaves the change for the next Save.
+            File.WriteAllText(path, "abcd");
+            Assert.Equal(Abcd, cache.GetOrCompute(path));
+            File.Delete(CachePath);
+            Directory.CreateDirectory(CachePath);
+            cache.Save();
+            Directory.Delete(CachePath);
+            cache.Save();
+            Assert.True(new HashCache().HasFresh(path));
         }
     }
 }
